@@ -140,10 +140,13 @@ internal static class MiteVioLauncher {
     ) {
         // An empty or missing record splits into one empty entry, so lines[0] always exists and
         // the headline falls back to RestartText.
-        string[] lines = Tail(errorFile, 60).Split(new char[] { '\n' });
+        string[] lines = Tail(errorFile, int.MaxValue).Split(new char[] { '\n' });
         string headline = lines.Length > 1 ? lines[1].Trim() : "";
+        // The time and headline are always the first two lines; only the detail is cut, to its
+        // last 58 lines, so at most 60 lines are shown.
+        int first = Math.Max(2, lines.Length - 58);
         string detail = lines.Length > 2
-            ? string.Join("\n", lines, 2, lines.Length - 2).Trim() : "";
+            ? string.Join("\n", lines, first, lines.Length - first).Trim() : "";
         if (headline.Length == 0) headline = RestartText;
         // A code of 0 means the caller has no exit code to add, as on the --launch-failed path.
         if (code != 0) detail += (detail.Length > 0 ? "\n" : "") + "(코드 " + code + ")";

@@ -175,10 +175,13 @@ public sealed class MiteVioLauncherTests : IDisposable {
 
     [Fact]
     public void LaunchFailedShowsTheRecordAndItsButtonsWork() {
-        Record("1700000000", "Headline from the record", "detail");
+        // A long record keeps its time and headline; only its detail is cut to the last 58 lines.
+        Record(new[] { "1700000000", "Headline from the record" }
+            .Concat(Enumerable.Range(1, 70).Select(i => "detail " + i)).ToArray());
         var run = Run("--launch-failed");
         Assert.Equal(0, run.Code);
         Assert.Equal("Headline from the record", run.Dialog.Headline);
+        Assert.Contains("1700000000\ndetail 13\n", run.Dialog.Text);
         Assert.DoesNotContain("(코드", run.Dialog.Text);
 
         Directory.Delete(state, true);
