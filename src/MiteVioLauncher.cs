@@ -299,8 +299,8 @@ internal static class MiteVioLauncher {
                 // A Win32Exception while starting PowerShell is reported with the policy wording,
                 // the one cause Windows itself decides.
                 child = Process.Start(info);
-            } catch (Win32Exception business) {
-                Report(PolicyText, business.Message, state);
+            } catch (Win32Exception startError) {
+                Report(PolicyText, startError.Message, state);
                 return 1;
             }
             using (Process process = child) {
