@@ -140,7 +140,7 @@ internal static class MiteVioLauncher {
     ) {
         // An empty or missing record splits into one empty entry, so lines[0] always exists and
         // the headline falls back to RestartText.
-        string[] lines = Tail(errorFile, int.MaxValue).Split(new char[] { '\n' });
+        string[] lines = Tail(errorFile, int.MaxValue).Split('\n');
         string headline = lines.Length > 1 ? lines[1].Trim() : "";
         // The time and headline are always the first two lines; only the detail is cut, to its
         // last 58 lines, so at most 60 lines are shown.
