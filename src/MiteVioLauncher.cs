@@ -256,7 +256,7 @@ internal static class MiteVioLauncher {
             Match version = Regex.Match(receipt, "\"version\"\\s*:\\s*\"(\\d+\\.\\d+\\.\\d+)\"");
             // The product name is matched as the literal LegacyProduct value; a receipt for any
             // other product counts as broken.
-            bool named = Regex.IsMatch(receipt, "\"product\"\\s*:\\s*\"pixeling\"");
+            bool named = Regex.IsMatch(receipt, "\"product\"\\s*:\\s*\"" + LegacyProduct + "\"");
             if (!version.Success || !named) {
                 Report("설치 정보가 망가졌어요. " + ReinstallText,
                     "invalid: " + receiptFile, state);
